@@ -1,0 +1,7 @@
+using System;
+
+Player player = new Player ();
+string line;
+while ((line = Console.ReadLine ()) != null) {
+	player.run (line);
+}
