@@ -114,8 +114,20 @@ public class Player {
 		case "suspend": EngineLoop.pause (true); break;
 		case "resume": EngineLoop.pause (false); break;
 		case "preview": game.startGame (GameController.PREVIEW_MODE); break;
-		case "revive": mainUI.gameOverText.gameObject.SetActive (false); game.revival (); break;
-		case "replay": mainUI.gameOverText.gameObject.SetActive (false); game.onReplay (); break;
+		case "revive":
+		case "replay":
+			// The buttons of the game-over panel.
+			if (!mainUI.gameOverText.gameObject.activeSelf) {
+				Console.WriteLine ("the game is not over");
+				return;
+			}
+			mainUI.gameOverText.gameObject.SetActive (false);
+			if (word [0] == "revive") {
+				game.revival ();
+			} else {
+				game.onReplay ();
+			}
+			break;
 		case "faster": game.increaseSpeed (); break;
 		case "slower": game.decreaseSpeed (); break;
 		case "timescale": game.changeGameSpeed (float.Parse (word [1])); break;
