@@ -71,14 +71,18 @@ public class GameTests {
 		s.tap (s.game.boxSelectedStart);
 		BoxBase first = s.tiles [0];
 		s.tap (first);
+		s.tap (s.tiles [1]);
 		s.run ("wait 0.1");
-		Assert.Equal ("1", s.label ("score"));
-		Assert.Contains ("play 60 pitch 1 volume 0.85\nplay 48 pitch 1 volume 0.45", s.said);
+		Assert.Equal ("2", s.label ("score"));
+		Assert.Equal ("play 60 pitch 1 volume 0.85\nplay 48 pitch 1 volume 0.45\n", s.said);
 		Assert.Contains (s.game.touchEffectPool.listInUse, e => e.GetComponent<ParticleSystem> ().isPlaying);
+		// The second tile, tapped at once, sounds a row's time later.
+		s.run ("wait 0.3");
+		Assert.EndsWith ("play 60 pitch 1 volume 0.85\n", s.said);
 		// Below the top of the tapped tile, neither the tile again nor an empty lane counts.
 		s.tap (first);
 		s.run ("tap " + s.screen (new Vector3 (-first.transform.position.x, first.transform.position.y + 0.5f)));
-		Assert.Equal ("1", s.label ("score"));
+		Assert.Equal ("2", s.label ("score"));
 		Assert.Equal (GameController.GAME_STATE.PLAYING, s.game.gameState);
 	}
 
