@@ -221,7 +221,6 @@ namespace UnityEngine {
 		public static Vector3 operator *(float d, Vector3 a) => a * d;
 		public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 		public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-		public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
 	}
 
 	public static class Mathf {
@@ -323,9 +322,9 @@ namespace UnityEngine {
 		public Sprite sprite;
 	}
 
+	// No animations are played here.
 	public class Animator : Component {
-		public string trigger;
-		public void SetTrigger(string name) { trigger = name; }
+		public void SetTrigger(string name) {}
 	}
 
 	public class ParticleSystem : Component {
