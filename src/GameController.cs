@@ -562,10 +562,9 @@ public class GameController : MonoBehaviour {
 				// should wait.
 				distance = lastTimePlay + ((boxBase.transform.localPosition.y - lastBoxPlay.lastPositionY) / boxSpeed) - Time.timeSinceLevelLoad;
 				timeDelay = distance;
-				// lastTimeHaveSound is a past timestamp, so this difference is never positive in
-				// normal play. The condition only holds if that timestamp lies more than
-				// TIME_RESET_DELAY ahead of now.
-				if (lastTimeHaveSound - Time.timeSinceLevelLoad > TIME_RESET_DELAY) {
+				// After more than TIME_RESET_DELAY without a sound, timing from before the
+				// silence is stale and the hit gets no correction.
+				if (Time.timeSinceLevelLoad - lastTimeHaveSound > TIME_RESET_DELAY) {
 					timeDelay = 0;
 				}
 			}
@@ -639,6 +638,7 @@ public class GameController : MonoBehaviour {
 		// note rings before fading. Length is in milliseconds; backSoundToCache divides it by
 		// 1000.
 		_playSound (note.id, note.noteLength * GetTrueSpeed() / boxSpeed, isExtra);
+		lastTimeHaveSound = Time.timeSinceLevelLoad;
 	}
 
 	private void _playSound(int id, float length, bool isExtra = false){

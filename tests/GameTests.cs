@@ -92,7 +92,7 @@ public class GameTests {
 		s.playUntil (() => s.lowestOnScreen?.backObj != null);
 		BoxBase box = s.lowestOnScreen;
 		int score = s.game.score;
-		int sounds = s.said.Split ('\n').Length;
+		int sounds = s.said.Split ('\n').Length - 1;
 		s.run ("down " + s.screen (box.transform.position + Vector3.up * 0.1f));
 		s.run ("wait 0.1");
 		Assert.Equal (score + 1, s.game.score);
@@ -106,10 +106,19 @@ public class GameTests {
 		// Lifted at once, the hold adds nothing.
 		s.run ("replay");
 		s.playUntil (() => s.lowestOnScreen?.backObj != null);
+		box = s.lowestOnScreen;
 		score = s.game.score;
-		s.run ("tap " + s.screen (s.lowestOnScreen.transform.position + Vector3.up * 0.1f));
+		s.run ("tap " + s.screen (box.transform.position + Vector3.up * 0.1f));
 		Assert.Equal (score + 1, s.game.score);
 		Assert.Equal ("+0", s.label ("score text"));
+
+		// The tile above, tapped early after a silence, sounds at once and not at the chart's spacing.
+		s.run ("wait 0.35");
+		sounds = s.said.Length;
+		BoxBase next = s.tiles.First (b => b.boxID > box.boxID);
+		s.run ("tap " + s.screen (next.transform.position + Vector3.up * 0.1f));
+		s.run ("wait 0.1");
+		Assert.StartsWith ("play", s.said.Substring (sounds));
 	}
 
 	[Fact]
