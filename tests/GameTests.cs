@@ -92,14 +92,14 @@ public class GameTests {
 		s.playUntil (() => s.lowestOnScreen?.backObj != null);
 		BoxBase box = s.lowestOnScreen;
 		int score = s.game.score;
-		int sounds = s.said.Split ('\n').Length - 1;
+		int sounds = s.said.Length;
 		s.run ("down " + s.screen (box.transform.position + Vector3.up * 0.1f));
 		s.run ("wait 0.1");
 		Assert.Equal (score + 1, s.game.score);
 		Assert.True (box.canTouchLong);
 		s.playUntil (() => !box.canTouchLong, false);
 		s.run ("up");
-		Assert.Equal (2, s.said.Split ('\n').Skip (sounds).Count (l => l.StartsWith ("play 62")));
+		Assert.Equal (2, s.said.Substring (sounds).Split ('\n').Count (l => l.StartsWith ("play 62")));
 		Assert.Equal (score + 2, s.game.score);
 		Assert.Equal ("+1", s.label ("score text"));
 
