@@ -357,11 +357,9 @@ public class GameController : MonoBehaviour {
 			playMusic ();
 			int tcp = Input.touchCount;
 			if (tcp > 0) {
-				ArrayList touched = new ArrayList ();
 				Touch t = Input.GetTouch (0);
 				TouchPhase phase = t.phase;
 				Vector3 mousePosWorld = mainCamera.ScreenToWorldPoint (t.position);
-				Vector2 mousePos2D = new Vector2 (mousePosWorld.x, mousePosWorld.y);
 				// This path uses the world position of the container, while the PLAYING path uses
 				// its local position. The two agree only when the container's parent is at the
 				// origin.
@@ -446,7 +444,6 @@ public class GameController : MonoBehaviour {
 	}
 
 	private bool isTouchedBox(Vector3 pos, BoxBase boxBase, bool isLongNote = false){
-		bool check = false;
 		// Hit area: ±1.1 in X around the box origin, and from 0.5 below the bottom to 0.5 above
 		// the top (Y + sizeY). Short taps ignore boxes already touched, while holds accept them
 		// again.
@@ -548,20 +545,17 @@ public class GameController : MonoBehaviour {
 	public void calculateDelay(BoxBase boxBase, string debugInfo){
 		if (lastBoxPlay != null) {
 			float offset = TIME_OFFSET_FIX * GetTrueSpeed() / boxSpeed;
-			float distance = 0;
 			// Boxes less than one unit apart in local Y count as a chord or near-simultaneous hit.
 			// They reuse the previous delay, re-based on the last scheduled play time, instead of
 			// deriving a new one from distance.
 			if (Mathf.Abs (boxBase.transform.localPosition.y - lastBoxPlay.lastPositionY) < 1) {
-				distance = timeDelay - lastTimePlay + Time.timeSinceLevelLoad;
 				timeDelay = lastTimePlay - Time.timeSinceLevelLoad;
 			} else {
 				// Expected gap in seconds is the Y distance divided by boxSpeed, added to the last
 				// scheduled play time. With boxSpeed 10, a box 2.5 units above the last one should
 				// sound 0.25 s after it. A positive result means the tap came early and the sound
 				// should wait.
-				distance = lastTimePlay + ((boxBase.transform.localPosition.y - lastBoxPlay.lastPositionY) / boxSpeed) - Time.timeSinceLevelLoad;
-				timeDelay = distance;
+				timeDelay = lastTimePlay + ((boxBase.transform.localPosition.y - lastBoxPlay.lastPositionY) / boxSpeed) - Time.timeSinceLevelLoad;
 				// After more than TIME_RESET_DELAY without a sound, timing from before the
 				// silence is stale and the hit gets no correction.
 				if (Time.timeSinceLevelLoad - lastTimeHaveSound > TIME_RESET_DELAY) {
@@ -700,7 +694,6 @@ public class GameController : MonoBehaviour {
 		int minLength = musicController.levelData.minLength;
 		// A zero length in the chart falls back to the level's minimum length.
 		lengthNote = (lengthNote == 0) ? minLength : lengthNote;
-		float sizeRealY = sizeY;
 		Vector3 posBox;
 
 		if (numBoxGen == 0) {
@@ -714,12 +707,12 @@ public class GameController : MonoBehaviour {
 		}
 		numBoxGen++;
 		boxBase.initBox(numBoxGen, numNote, speed, lengthNote, listNote,listNoteExtra,posBox);
-		boxBase.setScaleBox(sizeRealY,numNote);
+		boxBase.setScaleBox(sizeY,numNote);
 
 		// scale for n box
 		if (index == 0) {
 			lastTransformNote = obj.transform;
-			lastScaleY = sizeRealY;
+			lastScaleY = sizeY;
 		}
 	}
 
@@ -970,9 +963,8 @@ public class GameController : MonoBehaviour {
 	public void revival(){
 		GameStatic.ins.numberRevival++;
 		currentTimeMusic = 0;
-		float lastBoxPass = -1;
 		ArrayList boxs = new ArrayList ();
-		lastBoxPass = boxSelectedFail.transform.localPosition.y + boxSelectedFail.transform.localScale.y;
+		float lastBoxPass = boxSelectedFail.transform.localPosition.y + boxSelectedFail.transform.localScale.y;
 		foreach (GameObject obj in boxSquarePool.listInUse) {
 			if (obj.transform.localPosition.y < lastBoxPass) {
 				boxs.Add (obj);
@@ -1052,8 +1044,7 @@ public class GameController : MonoBehaviour {
 	// main function
 
 	public void initGame(string songID) {
-		MusicController mc = new MusicController (songID,this);
-		musicController = mc;
+		musicController = new MusicController (songID,this);
 		changeGameSpeed (1);
 		replay ();
 
