@@ -727,7 +727,7 @@ public class GameController : MonoBehaviour {
 				boxBase.setInfo (this,boxSquareBonusPool);
 			}
 			return newObj;
-		} else if (numNote == 1 || sizeY < 4f) {
+		} else if (numNote == 1 || sizeY < DEFAULT_BOX_SIZE_OF_NOTE_SINGLE) {
 			GameObject newObj = boxSquarePool.getInCache ();
 			if (newObj == null) {
 				newObj = Instantiate (boxSquarePrefab);
@@ -1145,8 +1145,8 @@ public class GameController : MonoBehaviour {
 		});
 		if (state == NEXT_ROUND_STATE) {
 			numRoundText.gameObject.SetActive (true);
-			// Rounds past 3 are labelled Endless.
-			numRoundText.text = (currentRound > 3) ? "Endless" : "Round " + currentRound;
+			// Rounds past maxRound are labelled Endless.
+			numRoundText.text = (currentRound > maxRound) ? "Endless" : "Round " + currentRound;
 		} else if (state == NEXT_BONUS_TIME) {
 			numRoundText.gameObject.SetActive (true);
 			numRoundText.text = "Bonus Time";

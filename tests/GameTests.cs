@@ -52,8 +52,8 @@ public class GameTests {
 		Assert.Equal (level.numNote, place.Count);
 		for (int id = 1; id <= place.Count; id++) {
 			LevelData.Tile tile = level.tiles [id - 1];
-			Assert.Equal (2.7f * Math.Max (tile.length, level.minLength) / level.minLength, place [id].z, 3);
-			Assert.Equal (tile.notes.Length > 1 && place [id].z >= 4, seen [id].backObj != null);
+			Assert.Equal (GameController.DEFAULT_BOX_SIZE * Math.Max (tile.length, level.minLength) / level.minLength, place [id].z, 3);
+			Assert.Equal (tile.notes.Length > 1 && place [id].z >= GameController.DEFAULT_BOX_SIZE_OF_NOTE_SINGLE, seen [id].backObj != null);
 			Assert.Equal (tile.pair, id > 1 && place [id].y == place [id - 1].y);
 		}
 		List<int[]> rows = place.Values.GroupBy (p => p.y).OrderBy (g => g.Key).Select (g => g.Select (p => (int)p.x).ToArray ()).ToList ();
