@@ -335,16 +335,16 @@ public class GameController : MonoBehaviour {
 								continue;
 							}
 							bool existed = false;
-							BoxBase _tObj = obj.GetComponent<BoxBase> ();
-							foreach (GameObject tObj in touched) {
-								BoxBase boxTS = tObj.GetComponent<BoxBase> ();
-								if (boxTS.boxID == _tObj.boxID) {
+							BoxBase heldBox = obj.GetComponent<BoxBase> ();
+							foreach (GameObject touchedObj in touched) {
+								BoxBase touchedBox = touchedObj.GetComponent<BoxBase> ();
+								if (touchedBox.boxID == heldBox.boxID) {
 									existed = true;
 									break;
 								}
 							}
 							if (!existed) {
-								_tObj.touchEnd ();
+								heldBox.touchEnd ();
 							}
 						}
 						touchedBoxs = touched;
@@ -443,7 +443,7 @@ public class GameController : MonoBehaviour {
 		return null;
 	}
 
-	private bool isTouchedBox(Vector3 pos, BoxBase boxBase, bool isLongNote = false){
+	private bool isTouchedBox(Vector3 pos, BoxBase boxBase, bool isOnlyLongNote = false){
 		// Hit area: ±1.1 in X around the box origin, and from 0.5 below the bottom to 0.5 above
 		// the top (Y + sizeY). Short taps ignore boxes already touched, while holds accept them
 		// again.
@@ -451,7 +451,7 @@ public class GameController : MonoBehaviour {
 			if (boxBase.transform.localPosition.x + 1.1f >= pos.x) {
 				if (boxBase.transform.localPosition.y - 0.5f <= pos.y) {
 					if (boxBase.transform.localPosition.y + boxBase.sizeY + 0.5f >= pos.y) {
-						if (!isLongNote) {
+						if (!isOnlyLongNote) {
 							if (boxBase.isTouched == false) {
 								return true;
 							}
@@ -1193,8 +1193,8 @@ public class GameController : MonoBehaviour {
 		}
 	}
 
-	IEnumerator startDisableTimeCountDown(float ms){
-		yield return new WaitForSeconds(ms);
+	IEnumerator startDisableTimeCountDown(float seconds){
+		yield return new WaitForSeconds(seconds);
 		startTimeCountDown.gameObject.SetActive (false);
 		numRoundText.gameObject.SetActive (false);
 		numStar1.SetActive (false);
